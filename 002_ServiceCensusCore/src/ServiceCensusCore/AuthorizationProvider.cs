@@ -1,0 +1,70 @@
+using MqCenCore;
+using MqUtilsNET;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using Microsoft.Owin.Security.OAuth;
+using System;
+
+namespace ServiceCensusCore
+{
+    public class AuthorizationProvider : OAuthAuthorizationServerProvider
+    {
+        public override async Task ValidateClientAuthentication(OAuthValidateClientAuthenticationContext context)
+        {
+            try
+            {
+                MqEventLog.LogInformation("AuthorizationProvider.ValidateClientAuthentication, ");
+                context.Validated();
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
+
+        public override async Task GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context)
+        {
+            try
+            {
+                MqEventLog.LogInformation("AuthorizationProvider.GrantResourceOwnerCredentials, ");
+
+                if (AuthenticateUser(context.UserName, context.Password))
+                {
+                    ClaimsIdentity claim = new ClaimsIdentity(context.Options.AuthenticationType);
+                    claim.AddClaim(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", "Admins"));
+                    claim.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", context.UserName));
+
+                    context.Validated(claim);
+                }
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+        }
+
+
+        private bool AuthenticateUser(string userName, string password)
+        {
+            bool ret = false;
+            try
+            {
+                MqCensusSessionCore session = new MqCensusSessionCore();
+                VNLogonInfoFile file = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                if (session.OpenSession(userName, password, file.CenSessionFile))
+                {
+                    ret = true;
+                    session.CloseSession();
+                }
+
+                MqEventLog.LogInformation("AuthorizationProvider.AuthenticateUser, User is valid?: " + ret 
+                    + ", UserID: " + userName);
+            }
+            catch(Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
+            return ret;
+        }
+    }
+}
