@@ -43,6 +43,8 @@ namespace RecordImporter
 					VNAttachmentCollection impFiles = GetFolderFiles(vnUsersProject, rule);
 					if (impFiles != null)
 					{
+						UserImportRule userRule = new UserImportRule(_session, rule);
+						rule.InitializeImport();
 						foreach (VNAttachment impFile in impFiles)
 						{
 							// read the data into a dataset
@@ -55,8 +57,10 @@ namespace RecordImporter
 							{
 								resultSummary += "\n\n" + "Total rows to import: " + userData.Rows.Count;
 								MqEventLog.LogInformation(rule.Name);
+								userRule.Import(userData, null);
 							}
 						}
+						rule.FinalizeImport();
 					}
 				}
 				catch (Exception ex)
@@ -81,6 +85,8 @@ namespace RecordImporter
 					VNAttachmentCollection impFiles = GetFolderFiles(vnAssetsProject, rule);
 					if (impFiles != null)
 					{
+						AssetImportRule assetRule = new AssetImportRule(_session, rule);
+						assetRule.InitializeImport();
 						foreach (VNAttachment impFile in impFiles)
 						{
 							// read the data into a dataset
@@ -91,8 +97,10 @@ namespace RecordImporter
 							if (assetData != null)
 							{
 								MqEventLog.LogInformation(rule.Name);
+								assetRule.Import(assetData);
 							}
 						}
+						assetRule.FinalizeImport();
 					}
 				}
 				catch (Exception ex)

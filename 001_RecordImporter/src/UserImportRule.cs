@@ -322,7 +322,7 @@ namespace RecordImporter
         /// Converts the typed source objects into a DataTable using the rule and the optional
         /// CustomConverter, then runs the table import. A null or empty list does nothing.
         /// </summary>
-        public void Import<T>(IList<T> usersToImport, string[] addToGroups)
+        public void Import<T>(IList<T> usersToImport, string[] addToGroups = null)
         {
             try
             {

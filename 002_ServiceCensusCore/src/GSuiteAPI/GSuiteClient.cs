@@ -433,7 +433,7 @@ device6.WillAutoRenew = true;
                         
                         UserImportRule uRule = new UserImportRule(_session, _importRule);
                         uRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Organization, _organization.ID.ToString());
-                        uRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int) UserAccount.UserCategory.External_user ).ToString());
+                        uRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int) UserAccount.CategoryEnum.External_user ).ToString());
 
 
                         string pageToken = "";

@@ -1,0 +1,8 @@
+namespace VNDBUtils
+{
+    public enum OrderDirection
+    {
+        Ascending,
+        Descending
+    }
+}

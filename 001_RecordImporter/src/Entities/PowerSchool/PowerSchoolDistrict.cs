@@ -1,0 +1,17 @@
+namespace RecordImporter.Entities.PowerSchool
+{
+    /// <summary>
+    /// GET ws/v1/district: {"district": {...}}
+    /// </summary>
+    public class PowerSchoolDistrictContainer
+    {
+        public PowerSchoolDistrictDetail district { get; set; }
+    }
+
+    public class PowerSchoolDistrictDetail
+    {
+        public string id { get; set; }
+        public string name { get; set; }
+        public string uuid { get; set; }
+    }
+}
