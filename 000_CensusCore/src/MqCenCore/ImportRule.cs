@@ -137,10 +137,19 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Sets the rule's default value of a field (in memory), replacing any it had.
+        /// Sets the rule's default value of a field (in memory), replacing any it had. A location
+        /// given by its name is kept as the location's ID.
         /// </summary>
         public void AddDefaultValue(Field field, string value)
         {
+            if (field.ID == UserAccount.DtsFields.Location.ID || field.ID == Asset.DtsFields.Location.ID)
+            {
+                VNLocation location = _session.Locations.FirstWithAnyKey(value);
+                if (location != null)
+                {
+                    value = location.ID.ToString();
+                }
+            }
             DefaultValues.RemoveAll(d => d.FieldID == field.ID);
             DefaultValues.Add(new DefaultValueField(field.ID, value));
         }

@@ -16,6 +16,7 @@ namespace MqCenCore
     {
         private VNProjectCollection _projects;
         private ConfigurationItemManager _settings;
+        private VNDataStore _previousCurrent;
 
         public MqCensusSessionCore()
         {
@@ -93,8 +94,11 @@ namespace MqCenCore
             DataStore.Connection.Close();
             if (VNDataStore.Current == DataStore)
             {
-                VNDataStore.Current = null;
+                // Another session opened before this one and still open becomes the current one again.
+                bool previousOpen = _previousCurrent != null && _previousCurrent.Connection.State == System.Data.ConnectionState.Open;
+                VNDataStore.Current = previousOpen ? _previousCurrent : null;
             }
+            _previousCurrent = null;
             DataStore = null;
         }
 
@@ -128,6 +132,7 @@ namespace MqCenCore
             }
 
             DataStore = new VNDataStore(connection);
+            _previousCurrent = VNDataStore.Current;
             VNDataStore.Current = DataStore;
         }
 

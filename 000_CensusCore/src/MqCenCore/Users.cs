@@ -298,7 +298,7 @@ namespace MqCenCore
                 AddText(values, UserAccount.DtsFields.PictureURL, user.PictureURL);
                 if (user.Groups != null && user.Groups.Length > 0)
                 {
-                    values.Add(UserAccount.DtsFields.Groups, string.Join(";", user.Groups));
+                    values.Add(UserAccount.DtsFields.Groups, string.Join(";", user.Groups.Where(g => !string.IsNullOrEmpty(g))));
                 }
                 if (user.AuthenticationID > 0)
                 {

@@ -20,10 +20,11 @@ namespace MqUtilsNET
         private const string NsRow = "#RowsetSchema";
 
         /// <summary>
-        /// Writes every record of the recordset to the file, replacing it if it exists.
+        /// Writes every record of the recordset to the file, replacing it if it exists (its folder is created when missing).
         /// </summary>
         public static void RecordsetToADOXML(ADODB.Recordset recordset, string filePath)
         {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath)));
             List<ADODB.Field> fields = new List<ADODB.Field>();
             List<string> xmlNames = new List<string>();
             foreach (ADODB.Field field in recordset.Fields)
@@ -102,7 +103,10 @@ namespace MqUtilsNET
         public static DataSet XMLADOFileToDataSet(string filePath)
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load(filePath);
+            using (System.IO.Stream stream = System.IO.File.OpenRead(filePath))
+            {
+                doc.Load(stream);
+            }
             XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("s", NsSchema);
             ns.AddNamespace("rs", NsRowset);

@@ -1039,7 +1039,7 @@ device6.WillAutoRenew = true;
                 foreach( int integrationID in integrationIDs )
                 {
                     GoogleDeviceActionExecuter executor = new GoogleDeviceActionExecuter( this, _session );
-                    executor.ExecutePendingActions(controller,  integrationID, projAssets);
+                    result = executor.ExecutePendingActions(controller,  integrationID, projAssets) || result;
 
                 }
 

@@ -13,7 +13,7 @@ namespace Google.Apis.Sample.MVC4
 {
     public class AppFlowMetadata : FlowMetadata
     {
-        private static IAuthorizationCodeFlow _flow;
+        private IAuthorizationCodeFlow _flow;
 
         const string PREFIX_USER = "VZGSuiteUser_";
         public int VZIntegrationRecID;
