@@ -6,20 +6,18 @@ namespace ADODB
         private readonly RecordsetClass _recordset;
         private readonly int _index;
 
-        internal Field(RecordsetClass recordset, int index, string name, DataTypeEnum type, int definedSize, FieldAttributeEnum attributes)
+        internal Field(RecordsetClass recordset, int index, string name, DataTypeEnum type, int definedSize)
         {
             _recordset = recordset;
             _index = index;
             Name = name;
             Type = type;
             DefinedSize = definedSize;
-            Attributes = attributes;
         }
 
         public string Name { get; }
         public DataTypeEnum Type { get; }
         public int DefinedSize { get; }
-        public FieldAttributeEnum Attributes { get; }
 
         public object Value
         {

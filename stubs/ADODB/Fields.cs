@@ -54,7 +54,7 @@ namespace ADODB
             {
                 throw new ArgumentException("A field named " + Name + " already exists.");
             }
-            _fields.Add(new Field(_recordset, _fields.Count, Name, Type, DefinedSize, Attrib));
+            _fields.Add(new Field(_recordset, _fields.Count, Name, Type, DefinedSize));
         }
 
         public IEnumerator GetEnumerator()

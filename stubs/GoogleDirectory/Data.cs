@@ -107,7 +107,6 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
 
     public class Group
     {
-        public string Email { get; set; }
         public string Name { get; set; }
     }
 

@@ -357,7 +357,7 @@ namespace Google.Apis.Admin.Directory.directory_v1
                     }
                     groups = groups.Where(g => g.Members != null && g.Members.Any(m => m == user.Id || String.Equals(m, user.PrimaryEmail, StringComparison.OrdinalIgnoreCase)));
                 }
-                List<Group> found = groups.Select(g => new Group { Email = g.Email, Name = g.Name }).ToList();
+                List<Group> found = groups.Select(g => new Group { Name = g.Name }).ToList();
                 return new Groups { GroupsValue = found.Count > 0 ? found : null };
             }
         }

@@ -48,9 +48,6 @@ namespace Microsoft.Graph
         public string Department { get; set; }
         public string OfficeLocation { get; set; }
         public string CompanyName { get; set; }
-        public string EmployeeId { get; set; }
-        public string MobilePhone { get; set; }
         public string City { get; set; }
-        public string Country { get; set; }
     }
 }

@@ -26,15 +26,9 @@ namespace Microsoft.Graph
     /// </summary>
     public class ServiceException : Exception
     {
-        public HttpStatusCode StatusCode { get; private set; }
-
-        public string ResponseBody { get; private set; }
-
         public ServiceException(HttpStatusCode statusCode, string responseBody)
             : base("Code: " + (int)statusCode + " " + statusCode + "\n" + responseBody)
         {
-            StatusCode = statusCode;
-            ResponseBody = responseBody;
         }
     }
 

@@ -43,7 +43,7 @@ namespace Microsoft.Owin.Security.OAuth
     }
 
     /// <summary>
-    /// The outcome of one step: validated, or an error, or neither.
+    /// The outcome of one step: validated or not.
     /// </summary>
     public abstract class BaseValidatingContext
     {
@@ -56,30 +56,10 @@ namespace Microsoft.Owin.Security.OAuth
 
         public bool IsValidated { get; private set; }
 
-        public bool HasError { get; private set; }
-
-        public string Error { get; private set; }
-
-        public string ErrorDescription { get; private set; }
-
         public virtual bool Validated()
         {
             IsValidated = true;
-            HasError = false;
             return true;
-        }
-
-        public void SetError(string error)
-        {
-            SetError(error, null);
-        }
-
-        public void SetError(string error, string errorDescription)
-        {
-            Error = error;
-            ErrorDescription = errorDescription;
-            IsValidated = false;
-            HasError = true;
         }
     }
 

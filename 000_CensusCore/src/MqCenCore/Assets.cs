@@ -146,7 +146,6 @@ namespace MqCenCore
     public class AssetType
     {
         public int ID { get; set; }
-        public string Name { get; set; }
     }
 
     /// <summary>
@@ -172,7 +171,7 @@ namespace MqCenCore
             {
                 return null;
             }
-            return new AssetType { ID = id, Name = choices.GetName(id) };
+            return new AssetType { ID = id };
         }
     }
 }

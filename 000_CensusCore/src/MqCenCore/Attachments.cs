@@ -53,10 +53,7 @@ namespace MqCenCore
 
         public VNAttachmentCollection(VNProject project)
         {
-            Project = project;
         }
-
-        public VNProject Project { get; private set; }
 
         public void Add(VNAttachment attachment)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -23,7 +22,7 @@ namespace MqCenCore
     /// <summary>
     /// The fields of a project: the static DtsFieldDef members of the entity's DtsFields class.
     /// </summary>
-    public class VNFieldCollection : IEnumerable<DtsFieldDef>
+    public class VNFieldCollection
     {
         private readonly List<DtsFieldDef> _fields = new List<DtsFieldDef>();
 
@@ -81,16 +80,6 @@ namespace MqCenCore
                 return VNDataStore.Current.ExecuteScalar("SELECT FullName FROM tblLocation WHERE nID = @p0", choiceId).IfNull();
             }
             return field.ChoiceValues.GetName(choiceId);
-        }
-
-        public IEnumerator<DtsFieldDef> GetEnumerator()
-        {
-            return _fields.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

@@ -53,8 +53,6 @@ namespace MqCenCore
             Name = configRow.Get("Name");
             string enabled = configRow.Get("Enabled").Trim();
             Enabled = enabled == "1" || enabled.Equals("Yes", StringComparison.OrdinalIgnoreCase) || enabled.Equals("True", StringComparison.OrdinalIgnoreCase);
-            Type = (ImportEntityType)configRow.Get("Type").IfNullL();
-            SourceType = (SourceSystemType)configRow.Get("SourceType").IfNullL();
             ImportSource = (IDUtilsConstants.ConnectorType)configRow.Get("ImportSource").IfNullL();
             ClientID = configRow.Get("ClientID");
             SecretKey = configRow.Get("SecretKey");
@@ -99,8 +97,6 @@ namespace MqCenCore
         public int ID { get; private set; }
         public string Name { get; private set; }
         public bool Enabled { get; private set; }
-        public ImportEntityType Type { get; private set; }
-        public SourceSystemType SourceType { get; private set; }
         public IDUtilsConstants.ConnectorType ImportSource { get; private set; }
         public string ClientID { get; private set; }
         public string SecretKey { get; private set; }
@@ -332,10 +328,8 @@ namespace MqCenCore
     {
         public MappedField(MqCensusSessionCore session, int importRuleID)
         {
-            RuleID = importRuleID;
         }
 
-        public int RuleID { get; private set; }
         public string ExternalFieldName { get; set; }
         public int FieldID { get; set; }
         public bool CreateChoiceValIfMissing { get; set; }

@@ -52,7 +52,6 @@ namespace MqCenCore
             _parentID = row.Get("ParentID").IfNullL();
             Level = (LevelEnum)row.Get("Level").IfNullL();
             ShortName = row.Get("ShortName");
-            FullName = row.Get("FullName");
             Country = row.Get("Country");
             City = row.Get("City");
             Building_School = row.Get("Building_School");
@@ -62,8 +61,6 @@ namespace MqCenCore
         public int ID { get; private set; }
 
         public string ShortName { get; set; }
-
-        public string FullName { get; private set; }
 
         public LevelEnum Level { get; set; }
 
@@ -88,7 +85,6 @@ namespace MqCenCore
             if (existing != null)
             {
                 ID = existing.ID;
-                FullName = existing.FullName;
                 return ID;
             }
 
@@ -102,7 +98,6 @@ namespace MqCenCore
                 "INSERT INTO tblLocation (ParentID, Level, ShortName, FullName, Country, City, Building_School, Floor) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
                 ParentID, (int)Level, ShortName, fullName, Country, City, Building_School, Floor);
             ID = (int)_session.DataStore.LastInsertRowId();
-            FullName = fullName;
             return ID;
         }
 

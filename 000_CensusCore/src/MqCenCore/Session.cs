@@ -10,7 +10,7 @@ using VNDBUtils;
 namespace MqCenCore
 {
     /// <summary>
-    /// A session on one census: the SQLite file of the census and the user who opened it.
+    /// A session on one census: the SQLite file of the census.
     /// </summary>
     public class MqCensusSessionCore
     {
@@ -24,8 +24,6 @@ namespace MqCenCore
         }
 
         public VNDataStore DataStore { get; private set; }
-
-        public string UserName { get; private set; }
 
         public VNProjectCollection Projects
         {
@@ -63,7 +61,6 @@ namespace MqCenCore
             string stored = DataStore.ExecuteScalar("SELECT Password FROM tblUser WHERE UserName = @p0", userName).IfNull();
             if (stored != "" && string.Equals(stored, HashPassword(password), StringComparison.OrdinalIgnoreCase))
             {
-                UserName = userName;
                 return true;
             }
             CloseSession();
@@ -78,7 +75,6 @@ namespace MqCenCore
             Open(cenSessionFile);
             if (DataStore.ExecuteScalar("SELECT COUNT(*) FROM tblUser WHERE UserName = @p0", user).IfNullL() > 0)
             {
-                UserName = user;
                 return true;
             }
             CloseSession();

@@ -14,10 +14,7 @@ namespace MqCenCore
     {
         public WebView(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; }
     }
 
     public class WebViewURL

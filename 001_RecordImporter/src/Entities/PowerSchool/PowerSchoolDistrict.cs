@@ -10,7 +10,6 @@ namespace RecordImporter.Entities.PowerSchool
 
     public class PowerSchoolDistrictDetail
     {
-        public string id { get; set; }
         public string name { get; set; }
         public string uuid { get; set; }
     }

@@ -19,7 +19,6 @@ namespace RecordImporter.Entities.PowerSchool
     {
         public string id { get; set; }
         public string name { get; set; }
-        public string school_number { get; set; }
         public PowerSchoolSchoolAddresses addresses { get; set; }
     }
 
@@ -30,9 +29,6 @@ namespace RecordImporter.Entities.PowerSchool
 
     public class PowerSchoolAddress
     {
-        public string street { get; set; }
         public string city { get; set; }
-        public string state_province { get; set; }
-        public string postal_code { get; set; }
     }
 }

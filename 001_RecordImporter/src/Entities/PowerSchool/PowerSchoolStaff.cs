@@ -18,7 +18,6 @@ namespace RecordImporter.Entities.PowerSchool
     public class PowerSchoolStaffDetail
     {
         public string id { get; set; }
-        public string local_id { get; set; }
         public string admin_username { get; set; }
         public string teacher_username { get; set; }
         public PowerSchoolName name { get; set; }
@@ -41,8 +40,6 @@ namespace RecordImporter.Entities.PowerSchool
     /// </summary>
     public class PowerSchoolSchoolAffiliation
     {
-        public string school_id { get; set; }
         public string type { get; set; }
-        public string status { get; set; }
     }
 }

@@ -19,10 +19,8 @@ namespace RecordImporter.Entities.PowerSchool
     public class PowerSchoolStudentDetail
     {
         public string id { get; set; }
-        public string local_id { get; set; }
         public string student_username { get; set; }
         public PowerSchoolName name { get; set; }
-        public PowerSchoolDemographics demographics { get; set; }
         public PowerSchoolContactInfo contact_info { get; set; }
         public PowerSchoolSchoolEnrollment school_enrollment { get; set; }
         public PowerSchoolScheduleSetup schedule_setup { get; set; }
@@ -31,14 +29,7 @@ namespace RecordImporter.Entities.PowerSchool
     public class PowerSchoolName
     {
         public string first_name { get; set; }
-        public string middle_name { get; set; }
         public string last_name { get; set; }
-    }
-
-    public class PowerSchoolDemographics
-    {
-        public string gender { get; set; }
-        public string birth_date { get; set; }
     }
 
     public class PowerSchoolContactInfo
@@ -48,11 +39,7 @@ namespace RecordImporter.Entities.PowerSchool
 
     public class PowerSchoolSchoolEnrollment
     {
-        public string enroll_status { get; set; }
         public string grade_level { get; set; }
-        public string school_id { get; set; }
-        public string entry_date { get; set; }
-        public string exit_date { get; set; }
     }
 
     public class PowerSchoolScheduleSetup

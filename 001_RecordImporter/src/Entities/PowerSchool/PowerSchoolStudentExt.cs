@@ -13,7 +13,6 @@ namespace RecordImporter.Entities.PowerSchool
 
     public class PowerSchoolStudentExtDetail
     {
-        public string id { get; set; }
         public PowerSchoolExtensionData _extension_data { get; set; }
     }
 
