@@ -86,15 +86,26 @@ namespace Microsoft.Graph
         }
     }
 
-    public class GraphServiceGroupsCollectionRequestBuilder
+    /// <summary>
+    /// A request builder: the URL of its resource and the client that sends its requests.
+    /// </summary>
+    public abstract class BaseRequestBuilder
     {
-        private readonly string _url;
-        private readonly GraphServiceClient _client;
+        protected readonly string _url;
+        protected readonly GraphServiceClient _client;
 
-        public GraphServiceGroupsCollectionRequestBuilder(string url, GraphServiceClient client)
+        protected BaseRequestBuilder(string url, GraphServiceClient client)
         {
             _url = url;
             _client = client;
+        }
+    }
+
+    public class GraphServiceGroupsCollectionRequestBuilder : BaseRequestBuilder
+    {
+        public GraphServiceGroupsCollectionRequestBuilder(string url, GraphServiceClient client)
+            : base(url, client)
+        {
         }
 
         public GroupRequestBuilder this[string id]
@@ -128,15 +139,11 @@ namespace Microsoft.Graph
         }
     }
 
-    public class GroupRequestBuilder
+    public class GroupRequestBuilder : BaseRequestBuilder
     {
-        private readonly string _url;
-        private readonly GraphServiceClient _client;
-
         public GroupRequestBuilder(string url, GraphServiceClient client)
+            : base(url, client)
         {
-            _url = url;
-            _client = client;
         }
 
         public GroupMembersCollectionWithReferencesRequestBuilder Members
@@ -145,15 +152,11 @@ namespace Microsoft.Graph
         }
     }
 
-    public class GroupMembersCollectionWithReferencesRequestBuilder
+    public class GroupMembersCollectionWithReferencesRequestBuilder : BaseRequestBuilder
     {
-        private readonly string _url;
-        private readonly GraphServiceClient _client;
-
         public GroupMembersCollectionWithReferencesRequestBuilder(string url, GraphServiceClient client)
+            : base(url, client)
         {
-            _url = url;
-            _client = client;
         }
 
         public GroupMembersCollectionWithReferencesRequest Request()
@@ -187,15 +190,11 @@ namespace Microsoft.Graph
         }
     }
 
-    public class GraphServiceUsersCollectionRequestBuilder
+    public class GraphServiceUsersCollectionRequestBuilder : BaseRequestBuilder
     {
-        private readonly string _url;
-        private readonly GraphServiceClient _client;
-
         public GraphServiceUsersCollectionRequestBuilder(string url, GraphServiceClient client)
+            : base(url, client)
         {
-            _url = url;
-            _client = client;
         }
 
         public UserRequestBuilder this[string id]
@@ -204,15 +203,11 @@ namespace Microsoft.Graph
         }
     }
 
-    public class UserRequestBuilder
+    public class UserRequestBuilder : BaseRequestBuilder
     {
-        private readonly string _url;
-        private readonly GraphServiceClient _client;
-
         public UserRequestBuilder(string url, GraphServiceClient client)
+            : base(url, client)
         {
-            _url = url;
-            _client = client;
         }
 
         public DirectoryObjectWithReferenceRequestBuilder Manager
@@ -221,15 +216,11 @@ namespace Microsoft.Graph
         }
     }
 
-    public class DirectoryObjectWithReferenceRequestBuilder
+    public class DirectoryObjectWithReferenceRequestBuilder : BaseRequestBuilder
     {
-        private readonly string _url;
-        private readonly GraphServiceClient _client;
-
         public DirectoryObjectWithReferenceRequestBuilder(string url, GraphServiceClient client)
+            : base(url, client)
         {
-            _url = url;
-            _client = client;
         }
 
         public DirectoryObjectWithReferenceRequest Request()
