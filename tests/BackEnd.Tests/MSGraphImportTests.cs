@@ -27,6 +27,9 @@ namespace BackEnd.Tests
                     census.Value("SELECT group_concat(ExternalID || '|' || First_Name || '|' || ifnull(Supervisor, '') || '|' || Groups, ';') FROM (SELECT * FROM tblUser WHERE nID > 1 ORDER BY nID)"));
                 Assert.Equal("1|Riverside District Office", census.Value("SELECT COUNT(*) || '|' || Name FROM tblOrganization"));
                 Assert.Equal("Riverside District Office", census.Value("SELECT Organization FROM tblUser WHERE ExternalID = 'u-1003'"));
+                // Job titles missing from the choices are added, and the users keep their names.
+                Assert.Equal("Principal;Systems Administrator;Teacher", census.Value("SELECT group_concat(Name, ';') FROM (SELECT Name FROM tblChoice WHERE FieldID = @p0 ORDER BY Name)", UserAccount.DtsFields.JobTitle.ID));
+                Assert.Equal("Principal", census.Value("SELECT JobTitle FROM tblUser WHERE ExternalID = 'u-1001'"));
             }
         }
 
@@ -50,7 +53,7 @@ namespace BackEnd.Tests
         {
             ImportRule rule = census.AddRule("Azure AD", ImportRule.ImportEntityType.UserAccount, ImportRule.SourceSystemType.AzureAD, IDUtilsConstants.ConnectorType.AzureAD,
                 "id", UserAccount.DtsFields.ExternalID, "givenName", UserAccount.DtsFields.First_Name, "manager", UserAccount.DtsFields.Supervisor,
-                "companyName", UserAccount.DtsFields.Organization);
+                "companyName", UserAccount.DtsFields.Organization, "jobTitle", UserAccount.DtsFields.JobTitle);
             census.Db.ExecuteNonQuery("UPDATE tblMappedField SET CreateChoiceValIfMissing = 1 WHERE RuleID = @p0", rule.ID);
             census.Db.ExecuteNonQuery("UPDATE tblConfig SET ClientID = '3b9e6c1a-52f4-4d8e-9a07-6e1f2b8c4d5a', SecretKey = @p1, ServiceURL = @p2, TenantID = 'tenant-1' WHERE nID = @p0",
                 rule.ID, secret, standIn.Url);
