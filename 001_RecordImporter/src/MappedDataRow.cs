@@ -111,27 +111,13 @@ namespace RecordImporter
             return null;
         }
 
+        /// <summary>
+        /// The column of that name, or of that name in another case when case is ignored.
+        /// </summary>
         private DataColumn FindColumn(string name)
         {
-            DataColumnCollection columns = _row.Table.Columns;
-            foreach (DataColumn col in columns)
-            {
-                if (col.ColumnName == name)
-                {
-                    return col;
-                }
-            }
-            if (_ignoreCase)
-            {
-                foreach (DataColumn col in columns)
-                {
-                    if (string.Equals(col.ColumnName, name, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return col;
-                    }
-                }
-            }
-            return null;
+            DataColumn col = _row.Table.Columns[name];
+            return col != null && (_ignoreCase || col.ColumnName == name) ? col : null;
         }
     }
 }
