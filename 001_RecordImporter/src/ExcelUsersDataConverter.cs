@@ -16,7 +16,7 @@ namespace RecordImporter
 	{
 		/// <summary>
 		/// Where the rule maps both Organizational_Unit and Groups, the groups cell of each row gets
-		/// the groups mapped to the row's OU (added to the groups already in the cell).
+		/// the groups mapped to the row's OU.
 		/// </summary>
 		public void ConvertOUGroups(DataTable records, MqCensusSessionCore session, ImportRule rule)
 		{
@@ -40,15 +40,7 @@ namespace RecordImporter
 								string ouGroups = rule.MappedGroups.GetGroupsListFromOU(ou);
 								if (!string.IsNullOrEmpty(ouGroups))
 								{
-									List<string> groups = row.Get(mappedFieldGroups.ExternalFieldName).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-									foreach (string grp in ouGroups.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-									{
-										if (!groups.Contains(grp))
-										{
-											groups.Add(grp);
-										}
-									}
-									row[mappedFieldGroups.ExternalFieldName] = string.Join(";", groups);
+									row[mappedFieldGroups.ExternalFieldName] = ouGroups;
 									MqEventLog.LogInformation("ExcelUsersDataConverter.ConvertOUGroups, OU [" + ou + "] gives the groups [" + row.Get(mappedFieldGroups.ExternalFieldName) + "]");
 								}
 							}

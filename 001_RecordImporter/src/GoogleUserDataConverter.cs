@@ -117,7 +117,7 @@ namespace RecordImporter
             }
             for (int count = parts.Count; count > 0; count--)
             {
-                VNLocation found = _session.Locations.FirstWithAnyKey(string.Join(" \\ ", parts.Take(count)));
+                VNLocation found = _session.Locations.FirstWithAnyKey(string.Join(VNLocation.Separator, parts.Take(count)));
                 if (found != null)
                 {
                     return found.ID;

@@ -12,7 +12,7 @@ namespace MqCenCore
     public class DtsFieldDef : Field
     {
         public DtsFieldDef(int id, string name, DataType dataType = DataType.vndbText, string caption = null)
-            : base(id, name, caption ?? name.Replace('_', ' '), dataType)
+            : base(id, name, caption, dataType)
         {
         }
 

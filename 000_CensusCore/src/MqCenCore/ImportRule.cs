@@ -184,7 +184,7 @@ namespace MqCenCore
             {
                 return false;
             }
-            DateTime? last = LastRun.EndTime ?? LastRun.StartTime;
+            DateTime? last = ScheduledTask.LastRun;
             return last == null || DateTime.Now >= last.Value.AddMinutes(ScheduledTask.IntervalInMinutes);
         }
 
