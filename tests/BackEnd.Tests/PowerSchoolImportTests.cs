@@ -24,6 +24,9 @@ namespace BackEnd.Tests
                 Assert.Equal("t501|Teachers;Employees|Riverside Unified School District|", User(census, "dgarcia"));
                 Assert.Equal("t602|Teachers;Employees|Riverside Unified School District|USA \\ Riverside \\ Lincoln Elementary School", User(census, "tnguyen"));
                 Assert.Equal("s2003|Students|Riverside Unified School District|USA \\ Moreno Valley \\ Jefferson Middle School \\ 8 \\ B210", User(census, "lucas.kim"));
+                // Teacher (1) gives Employee (3); non-teaching (2), lunch (3) and substitute (4) give Staff (2).
+                Assert.Equal("dgarcia|2;jharris|2;mlopez|3;rbrooks|2;swilson|3;tnguyen|2",
+                    census.Value("SELECT group_concat(UserName || '|' || Category, ';') FROM (SELECT * FROM tblUser WHERE nID > 1 AND Category <> '1' ORDER BY UserName)"));
                 Assert.Equal("13|13|12", census.Value("SELECT (SELECT COUNT(*) FROM tblUser) || '|' || (SELECT COUNT(*) FROM tblLocation) || '|' || Total_Synchronized FROM tblConfig WHERE nID = @p0", rule.ID));
             }
         }
@@ -92,20 +95,6 @@ namespace BackEnd.Tests
                 // Asked for by the PowerSchool id (before the "s" prefix); 1002 has no extension record.
                 Assert.Equal("s1001|https://photos.riverside.example/students/1001.jpg;s1002|;s2001|https://photos.riverside.example/students/2001.jpg",
                     census.Value("SELECT group_concat(ExternalID_PowerSchool || '|' || ifnull(PictureURL, ''), ';') FROM (SELECT * FROM tblUser WHERE ExternalID_PowerSchool IN ('s1001', 's1002', 's2001') ORDER BY nID)"));
-            }
-        }
-
-        [Fact]
-        public void Import_StaffTypeBecomesTheCategory()
-        {
-            using (StandInHost standIn = new StandInHost())
-            using (Census census = new Census())
-            {
-                Import(census, Rule(census, standIn, "Staff"));
-
-                // Teacher (1) gives Employee (3); non-teaching (2), lunch (3) and substitute (4) give Staff (2). No students.
-                Assert.Equal("dgarcia|2;jharris|2;mlopez|3;rbrooks|2;swilson|3;tnguyen|2",
-                    census.Value("SELECT group_concat(UserName || '|' || Category, ';') FROM (SELECT * FROM tblUser WHERE nID > 1 ORDER BY UserName)"));
             }
         }
 
