@@ -125,7 +125,7 @@ namespace BackEnd.Tests
             // The first rule still has its own token; with no organization of the domain, one is created for the customer,
             // in the customer's country.
             _census.Db.ExecuteNonQuery("DELETE FROM tblOrganization");
-            _census.Db.ExecuteNonQuery("INSERT INTO tblLocation (nID, Level, ShortName, FullName) VALUES (3, 1, 'United States', 'United States')");
+            _census.Db.ExecuteNonQuery("INSERT INTO tblLocation (nID, Level, ShortName, FullName) VALUES (3, 1, 'USA', 'USA')");
             Assert.True(Connect(new GSuiteClient(_census.Session), linked).Result);
             Assert.Equal("Example District|example.edu|3", _census.Value("SELECT Name || '|' || Email || '|' || LocationID FROM tblOrganization WHERE ExternalID = @p0", Customer));
 
@@ -178,7 +178,7 @@ namespace BackEnd.Tests
             int id = GoogleRule(ImportRule.ImportEntityType.People, true, "PrimaryEmail", UserAccount.DtsFields.UserName, "Name.GivenName", UserAccount.DtsFields.First_Name,
                 "Id", UserAccount.DtsFields.ExternalID, "OrgUnitPath", UserAccount.DtsFields.Groups, "Locations", UserAccount.DtsFields.Location);
             _census.Db.ExecuteNonQuery("INSERT INTO tblMappedGroup (RuleID, ExternalName, InternalName) VALUES (@p0, '/Staff', 'Teachers'), (@p0, 'Grade 5', 'Students')", id);
-            _census.Db.ExecuteNonQuery("INSERT INTO tblLocation (nID, Level, ShortName, FullName) VALUES (7, 1, 'United States', 'United States'), (8, 3, 'Building A', 'United States \\ Main Office \\ Building A')");
+            _census.Db.ExecuteNonQuery("INSERT INTO tblLocation (nID, Level, ShortName, FullName) VALUES (7, 1, 'USA', 'USA'), (8, 3, 'Building A', 'USA \\ Main Office \\ Building A')");
             GSuiteClient client = Connected(id);
             client.SyncUsers();
 

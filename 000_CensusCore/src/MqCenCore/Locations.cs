@@ -181,7 +181,8 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The English name of the country of an ISO country code; the code itself when unknown.
+        /// The census name of the country of an ISO country code: its three-letter ISO name, as the
+        /// census names countries (USA); the code itself when unknown.
         /// </summary>
         public static string GetCountryName(string countryCode)
         {
@@ -191,7 +192,7 @@ namespace MqCenCore
             }
             try
             {
-                return new RegionInfo(countryCode.Trim()).EnglishName;
+                return new RegionInfo(countryCode.Trim()).ThreeLetterISORegionName;
             }
             catch (ArgumentException)
             {
