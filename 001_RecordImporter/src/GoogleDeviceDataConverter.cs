@@ -31,7 +31,7 @@ namespace RecordImporter
         public override bool ValidateAdd<T>(T sourceValue)
         {
             ChromeOsDevice device = sourceValue as ChromeOsDevice;
-            if (device != null && !string.IsNullOrEmpty(_lastImportedItem) && string.CompareOrdinal(device.SerialNumber ?? "", _lastImportedItem) <= 0)
+            if (device != null && ImportContinuation.IsDone(device.SerialNumber, _lastImportedItem))
             {
                 MqEventLog.LogInformation("Device " + device.SerialNumber + " was exported before the resume point " + _lastImportedItem + ", skipped", MqEventLog.EventLogLevel.Debug);
                 return false;

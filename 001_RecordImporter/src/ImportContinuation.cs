@@ -25,12 +25,20 @@ namespace RecordImporter
 
         public bool IsPageAlreadyProcessed(string lastSerialInPage, int runningTotal, int currentPage)
         {
-            bool processed = !string.IsNullOrEmpty(LastImportedItem) && string.CompareOrdinal(lastSerialInPage ?? "", LastImportedItem) <= 0;
+            bool processed = IsDone(lastSerialInPage, LastImportedItem);
             if (processed)
             {
                 MqEventLog.LogInformation("Page " + currentPage + " (items from " + (runningTotal + 1) + ") was imported before, skipped");
             }
             return processed;
+        }
+
+        /// <summary>
+        /// True when the item is not after the resume point, so it was imported before.
+        /// </summary>
+        public static bool IsDone(string item, string resumePoint)
+        {
+            return !string.IsNullOrEmpty(resumePoint) && string.CompareOrdinal(item ?? "", resumePoint) <= 0;
         }
 
         /// <summary>
