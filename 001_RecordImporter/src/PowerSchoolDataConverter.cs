@@ -216,13 +216,14 @@ namespace RecordImporter
 
         /// <summary>
         /// Builds a room-level location from homeroom, grade level as the floor, school name, city
-        /// and the default country, and resolves its full name for a lookup.
+        /// and the default country, and resolves its full name for a lookup. A school without a
+        /// physical address has no locations, so the name is empty.
         /// </summary>
         private string GetLocationFullName(DataRow studentRec, MqCensusSessionCore session, PowerSchoolSchoolDetail school)
         {
             string locName = "";
 
-            if (studentRec != null)
+            if (studentRec != null && school.addresses != null && school.addresses.physical != null)
             {
                 VNLocation loc = new VNLocation(session);
 

@@ -979,13 +979,13 @@ namespace RecordImporter
 
         /// <summary>
         /// The fields here mirror the school-level location in AddLocation, so the same name
-        /// resolves. It reads the physical address's city without a null check.
+        /// resolves. Like AddLocation, it needs the physical address: without one the name is empty.
         /// </summary>
         public static string GetSchoolFullName(PowerSchoolSchoolDetail school, MqCensusSessionCore session)
         {
             string retVal = "";
 
-            if (school != null)
+            if (school != null && school.addresses != null && school.addresses.physical != null)
             {
                 VNLocation i = new VNLocation(session)
                 {

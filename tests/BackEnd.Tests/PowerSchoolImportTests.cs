@@ -98,6 +98,20 @@ namespace BackEnd.Tests
             }
         }
 
+        [Fact]
+        public void Import_TakesTheStaffAndStudentsOfASchoolWithoutAnAddress()
+        {
+            using (StandInHost standIn = new StandInHost(data => data["powerSchool"]["schools"][1]["addresses"].Parent.Remove()))
+            using (Census census = new Census())
+            {
+                Import(census, Rule(census, standIn, "Students;Staff"));
+
+                // Jefferson Middle School has no address, so no locations, but its staff and students come in.
+                Assert.Equal("jharris|t702;lucas.kim|s2003;mia.johnson|s2002;mlopez|t701;noah.patel|s2001", census.Value(
+                    "SELECT group_concat(UserName || '|' || ExternalID_PowerSchool, ';') FROM (SELECT * FROM tblUser WHERE UserName IN ('jharris', 'lucas.kim', 'mia.johnson', 'mlopez', 'noah.patel') ORDER BY UserName)"));
+            }
+        }
+
         /// <summary>
         /// The import settings (what to import) and a PowerSchool rule on the stand-in with the sample's
         /// mappings plus the given ones.
