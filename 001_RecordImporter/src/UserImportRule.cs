@@ -363,13 +363,13 @@ namespace RecordImporter
                     //We need to ensure the right authentication for user was set on the object before we add/update in the database.
                     bool authenticationUpdate = false;
                     // The authentication type is applied to new accounts, and to matched accounts
-                    // that have no ExternalID yet. An account that is already linked keeps its
-                    // current sign-in setup.
+                    // that have no external ID of this connector yet. An account that is already
+                    // linked keeps its current sign-in setup.
                     if (existingUser == null)
                     {
                         authenticationUpdate = true;
                     }
-                    else if (string.IsNullOrEmpty(existingUser.ExternalID))
+                    else if (string.IsNullOrEmpty(GetExternalIDToLog(existingUser)))
                     {
                         authenticationUpdate = true;
                     }
@@ -451,6 +451,8 @@ namespace RecordImporter
                                         existingUser = null;
                                     break;
                                 default:
+                                    if (!string.IsNullOrEmpty(existingUser.ExternalID))
+                                        existingUser = null;
                                     break;
                             }
                         }

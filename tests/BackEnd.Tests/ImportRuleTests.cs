@@ -18,6 +18,9 @@ namespace BackEnd.Tests
                     + "('a', 'X1', 'a@x', '', ''), ('b', '', 'b@x', '', ''), ('c', 'X9', 'c@x', '', ''), ('d', '', 'd@x', 'Dan', 'Doe')");
                 ImportRule rule = census.AddRule("Users", ImportRule.ImportEntityType.UserAccount, ImportRule.SourceSystemType.Excel, IDUtilsConstants.ConnectorType.Excel,
                     "ID", UserAccount.DtsFields.ExternalID_Excel, "Email", UserAccount.DtsFields.Email_1, "First", UserAccount.DtsFields.First_Name, "Last", UserAccount.DtsFields.Last_Name);
+                census.Db.ExecuteNonQuery("UPDATE tblUser SET Authentication = '1' WHERE UserName = 'a'");
+                census.Db.ExecuteNonQuery("UPDATE tblConfig SET ImportAuthType = 3 WHERE nID = @p0", rule.ID);
+                rule = census.Rule(rule.ID);
 
                 new UserImportRule(census.Session, rule).Import(Table("ID,Email,First,Last",
                     "X2,b@x,,",         // no external ID match: the email set finds b
@@ -28,6 +31,15 @@ namespace BackEnd.Tests
                 Assert.Equal("a|X1|b@x;b|X2|b@x;c|X9|c@x;d|X4|a@x;|X3|c@x", census.Value(
                     "SELECT group_concat(ifnull(UserName, '') || '|' || ExternalID_Excel || '|' || Email_1, ';') FROM (SELECT * FROM tblUser WHERE nID > 1 ORDER BY nID)"));
                 Assert.Equal("4|3|1|0", Totals(rule));
+                // The sign-in type is set on new and newly linked accounts only.
+                Assert.Equal("1;3;;3;3", census.Value("SELECT group_concat(ifnull(Authentication, ''), ';') FROM (SELECT * FROM tblUser WHERE nID > 1 ORDER BY nID)"));
+
+                // A connector of the generic external ID does not take over an account linked to another record either.
+                census.Db.ExecuteNonQuery("INSERT INTO tblUser (UserName, ExternalID, Email_1) VALUES ('e', 'G9', 'e@x')");
+                ImportRule azure = census.AddRule("Azure", ImportRule.ImportEntityType.UserAccount, ImportRule.SourceSystemType.AzureAD, IDUtilsConstants.ConnectorType.AzureAD,
+                    "ID", UserAccount.DtsFields.ExternalID, "Email", UserAccount.DtsFields.Email_1);
+                new UserImportRule(census.Session, azure).Import(Table("ID,Email", "G2,e@x"), null);
+                Assert.Equal("e|G9;|G2", census.Value("SELECT group_concat(ifnull(UserName, '') || '|' || ExternalID, ';') FROM (SELECT * FROM tblUser WHERE ExternalID <> '' ORDER BY nID)"));
             }
         }
 
