@@ -25,6 +25,7 @@ namespace RecordImporter
         private const string EXTENSION_PREFIX = "EXT.";
         private string _extensions = "";
         private bool _extensionsRetreived = false;
+        private HttpClient _client;
 
 
         public PowerSchoolImporter(UserImportRule importRule, MqCensusSessionCore session, string authToken)
@@ -958,11 +959,15 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// A new client is built for every call, using the rule's service URL as the base. Every
-        /// query path is relative, with no leading slash, so it resolves beneath that URL.
+        /// One client is built on the first call and reused by every later call, so its
+        /// connections are reused too. It uses the rule's service URL as the base. Every query
+        /// path is relative, with no leading slash, so it resolves beneath that URL.
         /// </summary>
         private HttpClient GetHttpClient()
         {
+            if (_client != null)
+                return _client;
+
             var client = new HttpClient
             {
                 BaseAddress = new Uri(_importRule.ImpRuleDefinition.ServiceURL)
@@ -970,10 +975,10 @@ namespace RecordImporter
 
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            // The token is added without header validation, as a bearer credential, on every
-            // client.
+            // The token is added without header validation, as a bearer credential.
             client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", string.Format("Bearer {0}", _authToken));
 
+            _client = client;
             return client;
         }
 

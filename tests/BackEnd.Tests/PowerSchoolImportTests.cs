@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Net.NetworkInformation;
 using MqCenCore;
 using Newtonsoft.Json.Linq;
 using RecordImporter;
@@ -27,6 +29,8 @@ namespace BackEnd.Tests
                 // Teacher (1) gives Employee (3); non-teaching (2), lunch (3) and substitute (4) give Staff (2).
                 Assert.Equal("dgarcia|2;jharris|2;mlopez|3;rbrooks|2;swilson|3;tnguyen|2",
                     census.Value("SELECT group_concat(UserName || '|' || Category, ';') FROM (SELECT * FROM tblUser WHERE nID > 1 AND Category <> '1' ORDER BY UserName)"));
+                // One client serves each import, so its connections do not pile up.
+                Assert.InRange(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == new Uri(standIn.Url).Port), 0, 2);
                 Assert.Equal("13|13|12", census.Value("SELECT (SELECT COUNT(*) FROM tblUser) || '|' || (SELECT COUNT(*) FROM tblLocation) || '|' || Total_Synchronized FROM tblConfig WHERE nID = @p0", rule.ID));
             }
         }
