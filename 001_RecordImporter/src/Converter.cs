@@ -336,9 +336,11 @@ namespace RecordImporter
 								case DataType.StringType:
 									convertedValue = propValue.ToString();
 									break;
-								// Values of other types, such as long, decimal and bool, are
-								// written as an empty string.
+								// Other simple values, such as long, decimal and bool, are
+								// written as their text; other objects as an empty string.
 								default:
+									if (propValue is IConvertible)
+										convertedValue = propValue.ToString();
 									break;
 							}
 
@@ -424,13 +426,12 @@ namespace RecordImporter
 			string convertedValue = string.Empty;
 			if (((IList)value).Count > 0)
 			{								
-				// Only the first element is written. The cast to IEnumerable<object> fails for
-				// lists of value types such as List<int>, and that exception is caught by the
-				// caller.
-				object objFirst = ((IEnumerable<Object>)property.GetValue(obj)).FirstOrDefault();
+				// Only the first element is written, as text when it is a string or another
+				// simple value such as an integer.
+				object objFirst = ((IEnumerable)property.GetValue(obj)).Cast<Object>().FirstOrDefault();
 
 				// try to cast to string
-				if (ConvertibleObject<T>.TryCast(objFirst, out convertedValue)==true)
+				if (ConvertibleObject<T>.TryCast(objFirst, out convertedValue)==true || objFirst is IConvertible)
 				{
 					convertedValue = objFirst.ToString();
 				}

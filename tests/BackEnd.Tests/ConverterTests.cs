@@ -17,6 +17,7 @@ namespace BackEnd.Tests
             public int Count { get; set; }
             public List<string> Tags { get; set; }
             public string Note { get; set; }
+            public long Bytes { get; set; }
         }
 
         [Fact]
@@ -43,7 +44,7 @@ namespace BackEnd.Tests
                 ExtDataConversionParams output = new ExtDataConversionParams { OutputFolderPath = census.Folder, OutputFileName = "devices.xml", AdditionalFields = new[] { "Extra" } };
                 List<Device> devices = new List<Device>
                 {
-                    new Device { DeviceId = "D1", Count = 3, Tags = new List<string> { "a", "b" } },
+                    new Device { DeviceId = "D1", Count = 3, Tags = new List<string> { "a", "b" }, Bytes = 5000000000 },
                     new Device { DeviceId = "D2", Note = "n" }
                 };
 
@@ -51,8 +52,8 @@ namespace BackEnd.Tests
                 new Converter().ConvertToXML(new List<Device>(), new ExtDataConversionParams { OutputFolderPath = census.Folder, OutputFileName = "none.xml" });
 
                 DataTable table = XML.XMLADOFileToDataSet(Path.Combine(census.Folder, "devices.xml")).Tables[0];
-                Assert.Equal("Extra,tSID,DeviceId,Count,Tags,Note", string.Join(",", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
-                Assert.Equal(new[] { "||D1|3|a|", "||D2|0||n" }, Rows(table));
+                Assert.Equal("Extra,tSID,DeviceId,Count,Tags,Note,Bytes", string.Join(",", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+                Assert.Equal(new[] { "||D1|3|a||5000000000", "||D2|0||n|0" }, Rows(table));
                 Assert.False(File.Exists(Path.Combine(census.Folder, "none.xml")));
             }
         }
