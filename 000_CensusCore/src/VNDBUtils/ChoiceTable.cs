@@ -55,13 +55,13 @@ namespace VNDBUtils
 
         /// <summary>
         /// The name of the first choice whose alias (or else whose name, or else whose ID) is the
-        /// given text; rc is that choice's ID, 0 when there is none.
+        /// given text; rc is that choice's ID, -5555 (no ID) when there is none.
         /// </summary>
         public string FirstNameFromAlias(string alias, out int rc)
         {
             List<ChoiceValue> choices = GetChoices();
             ChoiceValue choice = choices.Find(c => Same(c.Alias, alias)) ?? FindByName(choices, alias) ?? choices.Find(c => c.ID.ToString() == alias);
-            rc = choice == null ? 0 : choice.ID;
+            rc = choice == null ? -5555 : choice.ID;
             return choice == null ? "" : choice.Name;
         }
 
