@@ -135,8 +135,9 @@ namespace RecordImporter
 		/// <returns></returns>
 		private int FindExistingAssetID(AssetBase assetToCheck)
 		{
-			// Zero means no match, and it is also the result when the asset type is missing or a
-			// lookup throws, so such records are created rather than updated.
+			// Zero means no match, and it is also the result when the asset type is missing, so
+			// such records are created rather than updated. A lookup that throws is passed on, so
+			// the record counts as an error instead of being created again.
 			int assetID = 0;
 			try
 			{
@@ -196,6 +197,7 @@ namespace RecordImporter
 			catch (Exception exc)
 			{
 				MqEventLog.LogError(exc);
+				throw;
 			}
 
 			return assetID;
@@ -218,7 +220,10 @@ namespace RecordImporter
 			}
 			catch (Exception exc)
 			{
+				// A row whose data could not be read is counted as a failed record.
 				MqEventLog.LogError(exc);
+				this.ImpRuleDefinition.TotalProcessed++;
+				this.ImpRuleDefinition.TotalErrors += 1;
 			}
 		}
 		private void ImportAsset(AssetBase assetToImport, FieldValueCollection defaultValues)
@@ -253,6 +258,8 @@ namespace RecordImporter
 			catch (Exception exc)
 			{
 				MqEventLog.LogError(exc);
+				this.ImpRuleDefinition.TotalProcessed++;
+				this.ImpRuleDefinition.TotalErrors += 1;
 			}
 		}
 
@@ -276,6 +283,7 @@ namespace RecordImporter
 			catch (Exception exc)
 			{
 				MqEventLog.LogError(exc);
+				throw;
 			}
 			return assetToUpdate;
 		}
@@ -298,7 +306,9 @@ namespace RecordImporter
 			}
 			catch (Exception exc)
 			{
+				// A half-filled asset is not imported: the caller counts the record as an error.
 				MqEventLog.LogError(exc);
+				throw;
 			}
 		}
 

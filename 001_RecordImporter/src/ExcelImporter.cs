@@ -161,8 +161,8 @@ namespace RecordImporter
 			{
 				// Reads the file via ExcelDataReader, which also handles .xls; the first row
 				// becomes column names and only the first sheet is used.
-				var stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
-				var reader = ExcelReaderFactory.CreateReader(stream);
+				using var stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
+				using var reader = ExcelReaderFactory.CreateReader(stream);
 				var dataSetConfig = new ExcelDataSetConfiguration()
 				{
 					ConfigureDataTable = (_) => new ExcelDataTableConfiguration()
@@ -191,7 +191,7 @@ namespace RecordImporter
 			try
 			{
 				// HDR=Yes takes the first row as column names, matching the xlsx and csv readers.
-				OleDbConnection MyConnection = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
+				using OleDbConnection MyConnection = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
 				MyConnection.Open();
                 string workbookName = "Sheet1$";
                 var schema = MyConnection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);

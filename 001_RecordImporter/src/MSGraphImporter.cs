@@ -72,14 +72,15 @@ namespace RecordImporter
           {
             MqEventLog.LogInformation("GetAzureUsers: there are no import rules to execute");
           }
-          // Not reached when an exception is thrown above, so the session is closed only on a
-          // normal run.
+          // Not reached when an exception is thrown above; the catch below closes the session
+          // then.
           session.CloseSession();
         }
       }
       catch (Exception ex)
       {
         MqEventLog.LogError("GetAzureUsers: " + ex.ToString());
+        _session?.CloseSession();
       }
     }
     #endregion

@@ -41,7 +41,8 @@ namespace RecordImporter
         /// </summary>
         public async Task TestPowerSchoolExtensions()
         {
-           
+            try
+            {
                 var client = GetHttpClient();
 
                 _importRule.ImpRuleDefinition.InitializeImport();
@@ -147,7 +148,11 @@ namespace RecordImporter
 
                     }
                 }
-            _session.CloseSession();
+            }
+            finally
+            {
+                _session.CloseSession();
+            }
         }
 
         /// <summary>
@@ -156,108 +161,114 @@ namespace RecordImporter
         /// </summary>
         public async Task GetStudentCount(string conditionsQuery)
         {
-            string logResults = "";
-            int districtCount = 0;
-
-            var client = GetHttpClient();
-            //get the PowerSchool district
-            string strQuery = $"ws/v1/district?";
-            MqEventLog.LogInformation($"PowerSchoolImporter.GetDistrict strQuery={strQuery}");
-
-            HttpResponseMessage responseGet = await client.GetAsync(strQuery).ConfigureAwait(false);
-            if (responseGet.IsSuccessStatusCode)
+            try
             {
-                var districtString = await responseGet.Content.ReadAsStringAsync();
-                MqEventLog.LogInformation($"PowerSchoolImporter.GetDistrict districtString={districtString}");
+                string logResults = "";
+                int districtCount = 0;
 
-                var districtContainer = JsonConvert.DeserializeObject<PowerSchoolDistrictContainer>(districtString);
-                if (districtContainer != null)
+                var client = GetHttpClient();
+                //get the PowerSchool district
+                string strQuery = $"ws/v1/district?";
+                MqEventLog.LogInformation($"PowerSchoolImporter.GetDistrict strQuery={strQuery}");
+
+                HttpResponseMessage responseGet = await client.GetAsync(strQuery).ConfigureAwait(false);
+                if (responseGet.IsSuccessStatusCode)
                 {
-                    var district = districtContainer.district;
+                    var districtString = await responseGet.Content.ReadAsStringAsync();
+                    MqEventLog.LogInformation($"PowerSchoolImporter.GetDistrict districtString={districtString}");
 
-                    //first get a list of schools
-                    strQuery = $"ws/v1/district/school?pagesize=100&page=1";
-                    MqEventLog.LogInformation($"PowerSchoolImporter.Import strQuery={strQuery}");
-
-                    responseGet = await client.GetAsync(strQuery).ConfigureAwait(false);
-                    if (responseGet.IsSuccessStatusCode)
+                    var districtContainer = JsonConvert.DeserializeObject<PowerSchoolDistrictContainer>(districtString);
+                    if (districtContainer != null)
                     {
-                        var schoolsString = await responseGet.Content.ReadAsStringAsync();
-                        MqEventLog.LogInformation($"PowerSchoolImporter.Import schoolsString={schoolsString}");
+                        var district = districtContainer.district;
 
-                        var schools = JsonConvert.DeserializeObject<PowerSchoolSchoolContainer>(schoolsString);
-                        if (schools != null)
+                        //first get a list of schools
+                        strQuery = $"ws/v1/district/school?pagesize=100&page=1";
+                        MqEventLog.LogInformation($"PowerSchoolImporter.Import strQuery={strQuery}");
+
+                        responseGet = await client.GetAsync(strQuery).ConfigureAwait(false);
+                        if (responseGet.IsSuccessStatusCode)
                         {
-                            if (schools.schools.school == null)
-                            {
-                                MqEventLog.LogInformation("PowerSchoolImporter.Import got no schools");
+                            var schoolsString = await responseGet.Content.ReadAsStringAsync();
+                            MqEventLog.LogInformation($"PowerSchoolImporter.Import schoolsString={schoolsString}");
 
-                            }
-                            else
+                            var schools = JsonConvert.DeserializeObject<PowerSchoolSchoolContainer>(schoolsString);
+                            if (schools != null)
                             {
-                                int schoolCount = 0;
-
-                                foreach (var school in schools.schools.school)
+                                if (schools.schools.school == null)
                                 {
-                                    int countPerSchool = 0;
-                                    int intCurrentPage = 0;
-                                    bool boolMoreRecords = true;
-                                    schoolCount++;
+                                    MqEventLog.LogInformation("PowerSchoolImporter.Import got no schools");
 
-                                    MqEventLog.LogInformation("Getting Students for " + school.name);
+                                }
+                                else
+                                {
+                                    int schoolCount = 0;
 
-                                    while (boolMoreRecords)
+                                    foreach (var school in schools.schools.school)
                                     {
-                                        intCurrentPage += 1;
+                                        int countPerSchool = 0;
+                                        int intCurrentPage = 0;
+                                        bool boolMoreRecords = true;
+                                        schoolCount++;
 
-                                        // Pages of 100 are summed until a page returns no student
-                                        // list. For example, 100 plus 100 plus 37 gives 237 for
-                                        // that school.
-                                        strQuery = $"ws/v1/school/{school.id}/student?pagesize=100&page={intCurrentPage}";
+                                        MqEventLog.LogInformation("Getting Students for " + school.name);
 
-                                        if (!string.IsNullOrEmpty(conditionsQuery))
-                                            strQuery += "&q=" + conditionsQuery;
-
-                                        MqEventLog.LogInformation($"PowerSchoolImporter.ImportStudents strQuery={strQuery}");
-                                        responseGet = await client.GetAsync(strQuery).ConfigureAwait(false);
-                                        if (responseGet.IsSuccessStatusCode)
+                                        while (boolMoreRecords)
                                         {
-                                            var studentString = await responseGet.Content.ReadAsStringAsync();
-                                            MqEventLog.LogInformation($"PowerSchoolImporter.ImportStudents studentString={studentString}");
+                                            intCurrentPage += 1;
 
-                                            var students = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
+                                            // Pages of 100 are summed until a page returns no student
+                                            // list. For example, 100 plus 100 plus 37 gives 237 for
+                                            // that school.
+                                            strQuery = $"ws/v1/school/{school.id}/student?pagesize=100&page={intCurrentPage}";
 
-                                            if (students != null)
+                                            if (!string.IsNullOrEmpty(conditionsQuery))
+                                                strQuery += "&q=" + conditionsQuery;
+
+                                            MqEventLog.LogInformation($"PowerSchoolImporter.ImportStudents strQuery={strQuery}");
+                                            responseGet = await client.GetAsync(strQuery).ConfigureAwait(false);
+                                            if (responseGet.IsSuccessStatusCode)
                                             {
-                                                List<PowerSchoolStudentDetail> studentList = students.students.student;
+                                                var studentString = await responseGet.Content.ReadAsStringAsync();
+                                                MqEventLog.LogInformation($"PowerSchoolImporter.ImportStudents studentString={studentString}");
 
-                                                if (studentList == null)
+                                                var students = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
+
+                                                if (students != null)
                                                 {
-                                                    boolMoreRecords = false;
-                                                }
-                                                else
-                                                {
-                                                    countPerSchool += studentList.Count;
+                                                    List<PowerSchoolStudentDetail> studentList = students.students.student;
+
+                                                    if (studentList == null)
+                                                    {
+                                                        boolMoreRecords = false;
+                                                    }
+                                                    else
+                                                    {
+                                                        countPerSchool += studentList.Count;
+                                                    }
                                                 }
                                             }
+                                            else
+                                            {
+                                                throw new Exception(responseGet.StatusCode.ToString());
+                                            }
                                         }
-                                        else
-                                        {
-                                            throw new Exception(responseGet.StatusCode.ToString());
-                                        }
-                                    }
 
-                                    logResults += $"{schoolCount}) {school.name} = {countPerSchool}\r\n";
-                                    districtCount += countPerSchool;
+                                        logResults += $"{schoolCount}) {school.name} = {countPerSchool}\r\n";
+                                        districtCount += countPerSchool;
+                                    }
                                 }
                             }
-                        }
 
-                        MqEventLog.LogWarning($"\r\nUsing query {conditionsQuery}\r\n\r\n{logResults}\r\nDistrict total = {districtCount}");
+                            MqEventLog.LogWarning($"\r\nUsing query {conditionsQuery}\r\n\r\n{logResults}\r\nDistrict total = {districtCount}");
+                        }
                     }
                 }
             }
-            _session.CloseSession();
+            finally
+            {
+                _session.CloseSession();
+            }
         }
 
         private void LogTestDetails(DataTable dataTable, List<MappedField> mappedFields, VNProject usersProject)
