@@ -6,6 +6,7 @@ using System.Web;
 using Microsoft.Owin.Security.OAuth;
 using MqCenCore;
 using ServiceCensusCore;
+using VNDBUtils;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -39,6 +40,8 @@ namespace BackEnd.Tests
             string query;
             Assert.True(new ExternalLogon(Request("View=Assets")).SignIn(Logon("admin", "admin@example.edu"), out query));
             Assert.Equal("LogonType=1&UserName=admin&ValidUser=1&View=Assets&", query);
+            // The sign-on's own session is closed: the service's session is the current one again.
+            Assert.Same(_census.Db, VNDataStore.Current);
             Assert.Equal("/census/logon.asp?", ExternalLogon.GetDefaultLogonURL(Request("")));
 
             Assert.False(new ExternalLogon(Request("")).SignIn(Logon("dana@example.edu", "dana@example.edu"), out query));

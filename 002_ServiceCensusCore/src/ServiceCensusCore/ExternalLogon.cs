@@ -86,6 +86,8 @@ namespace ServiceCensusCore
 
             MqEventLog.LogInformation("ExternalLogon.SignIn, ret:" + userIsLoggedIn + ", URL Query String For Logon: " + urlQryStrForLogon);
 
+            // One sign-on per request: its session is not left open for the finalizer.
+            this._session.CloseSession();
             return userIsLoggedIn;
         }
 
