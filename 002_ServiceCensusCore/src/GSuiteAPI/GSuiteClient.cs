@@ -106,7 +106,8 @@ namespace GSuiteAPI
                     ChromeOsDevices devices = req.Execute();
                     int currentPage = 1;
 
-                    if (devices != null)
+                    // A customer or filter without devices has no device list: nothing to export.
+                    if (devices != null && devices.Chromeosdevices != null && devices.Chromeosdevices.Count > 0)
                     {
                         var resume = new ImportContinuation(_importRule);
                         var googleConverter = new GoogleDeviceDataConverter(projAssets, projAssets.Session, _importRule, resume.LastImportedItem );
@@ -167,7 +168,8 @@ namespace GSuiteAPI
                     ChromeOsDevices devices = req.Execute();
                     int currentPage = 1;
 
-                    if (devices != null)
+                    // A customer or filter without devices has no device list: nothing to export.
+                    if (devices != null && devices.Chromeosdevices != null && devices.Chromeosdevices.Count > 0)
                     {
                         var resume = new ImportContinuation(_importRule);
                         var googleConverter = new GoogleDeviceDataConverter(projAssets, projAssets.Session, _importRule, resume.LastImportedItem );
