@@ -234,7 +234,7 @@ namespace RecordImporter
                 loc.Building_School = school.name;
                 loc.Floor = VNDataRow.Get(studentRec, "school_enrollment.grade_level");
 
-                locName = loc.ResolveFullName(5);
+                locName = loc.ResolveFullName((int)VNLocation.LevelEnum.Room);
             }
 
             return locName;

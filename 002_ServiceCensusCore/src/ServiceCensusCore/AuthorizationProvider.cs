@@ -31,8 +31,8 @@ namespace ServiceCensusCore
                 if (AuthenticateUser(context.UserName, context.Password))
                 {
                     ClaimsIdentity claim = new ClaimsIdentity(context.Options.AuthenticationType);
-                    claim.AddClaim(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", "Admins"));
-                    claim.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", context.UserName));
+                    claim.AddClaim(new Claim(ClaimTypes.Role, "Admins"));
+                    claim.AddClaim(new Claim(ClaimTypes.Name, context.UserName));
 
                     context.Validated(claim);
                 }
