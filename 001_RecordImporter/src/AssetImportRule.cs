@@ -343,7 +343,7 @@ namespace RecordImporter
 			{
 				logMessage = "Asset [" + assetToImport.AdditionalData.GetValueS(Asset.DtsFields.Name) + "] synchronized with external ID: " + assetToImport.ExternalID;
 				this.ImpRuleDefinition.TotalSynchronized += 1;
-				_logAssetsSynced.Append(String.Concat(((AssetBase)assetToUpdate).ID, ",", assetToImport.Name,",", assetToImport.ExternalID,"\n"));
+				_logAssetsSynced.Append(String.Concat(assetToUpdate.ID, ",", assetToImport.Name,",", assetToImport.ExternalID,"\n"));
 				MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.HIGH);
 			}
 			else

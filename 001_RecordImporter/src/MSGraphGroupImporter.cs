@@ -44,12 +44,11 @@ namespace RecordImporter
                     // An empty page ends the loop even if a next-page link exists.
                     if (users.Count > 0)
                     {
-                        IList<DirectoryObject> userList = users;
                         // A new converter is attached for each page so that it carries the rule
                         // definition current at that time.
                         _importUserRule.CustomConverter = new MSGraphDataConverter(_session, _graphSvcClient, _importUserRule.ImpRuleDefinition);
                         // Each imported user is also added to the given internal group.
-                        _importUserRule.Import<DirectoryObject>(userList, new string[] { addToInternalGroup });
+                        _importUserRule.Import<DirectoryObject>(users, new string[] { addToInternalGroup });
                     }
                     else
                     {

@@ -127,8 +127,7 @@ namespace RecordImporter
                                     VNLocation studentLoc = locCol.FirstWithAnyKey(studentLocStr);
                                     if (studentLoc != null)
                                     {
-                                        int studentLocId = studentLoc.ID;
-                                        studentLocStr = studentLocId.ToString();
+                                        studentLocStr = studentLoc.ID.ToString();
                                     }
                                 }
                                 student[mappedFieldLoc.ExternalFieldName] = studentLocStr;

@@ -16,9 +16,7 @@ namespace RecordImporter
         /// </summary>
         public int CreateInPS()
         {
-            int ret = 1;
-
-            return ret;
+            return 1;
         }
     }
 }

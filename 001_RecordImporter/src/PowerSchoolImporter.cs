@@ -291,7 +291,7 @@ namespace RecordImporter
                             // The caption is prefixed only when the field exists in the users
                             // project. Otherwise only the numeric field ID is shown.
                             if (usersProject.Fields.Exists(mappedField.FieldID))
-                                fieldName = ((DtsFieldDef)usersProject.Fields.GetField(mappedField.FieldID)).Caption + "-" + mappedField.FieldID.ToString();
+                                fieldName = usersProject.Fields.GetField(mappedField.FieldID).Caption + "-" + mappedField.FieldID.ToString();
 
                             rowDetails += colName + " (" + fieldName + ") = " + VNDataRow.Get(row, colName) + "\r\n";
                         }

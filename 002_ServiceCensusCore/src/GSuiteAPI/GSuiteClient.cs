@@ -83,8 +83,7 @@ namespace GSuiteAPI
 
         private async Task<IList<MobileDevice>> GetMobileDevices()
         {
-            IList<MobileDevice> response = null;
-            return response;
+            return null;
         }
 
         /// <summary>
@@ -927,7 +926,7 @@ device6.WillAutoRenew = true;
             {
                 if (AuthResources.GoogleAppFlowMetadataList != null)
                 {
-                    AppFlowMetadata lstAppFlowMetadata = (AppFlowMetadata)AuthResources.GetFlowData(integrationRecID, "", "");
+                    AppFlowMetadata lstAppFlowMetadata = AuthResources.GetFlowData(integrationRecID, "", "");
 
                     if (lstAppFlowMetadata != null)
                     {

@@ -25,7 +25,7 @@ namespace Google.Apis.Sample.MVC4
 
             this.VZIntegrationRecID = integrationRecID;
 
-            GoogleAuthorizationCodeFlow.Initializer tmp = new GoogleAuthorizationCodeFlow.Initializer
+            _flow = new GoogleOfflineAuthCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
             {
                 ClientSecrets = new ClientSecrets
                 {
@@ -45,8 +45,7 @@ namespace Google.Apis.Sample.MVC4
                                 DirectoryService.Scope.AdminDirectoryDomainReadonly
                 },
                 DataStore = new GSuiteAPI.GSuiteDataStore(integrationRecID)
-            };
-            _flow = new GoogleOfflineAuthCodeFlow(tmp);
+            });
         }
 
         public override string GetUserId(Controller controller)
@@ -54,9 +53,9 @@ namespace Google.Apis.Sample.MVC4
             var user = PREFIX_USER + VZIntegrationRecID; 
 
             MqEventLog.LogInformation("AppFlowMetadata.GetUserId, User:[" + 
-                user.ToString());
+                user);
 
-            return user.ToString();
+            return user;
         }
 
         public override IAuthorizationCodeFlow Flow
