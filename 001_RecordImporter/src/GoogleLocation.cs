@@ -10,7 +10,7 @@ namespace RecordImporter
         /// <summary>
         /// Country comes from the organization, and the other parts come from the Google location.
         /// </summary>
-        static public LocationBase ComvertTo(UserLocation glocation, OrganizationAccount Organization)
+        static public LocationBase ConvertTo(UserLocation glocation, OrganizationAccount Organization)
         {
             LocationBase locationRetval = new LocationBase();
             locationRetval.Country = Organization.ResolveCountry();

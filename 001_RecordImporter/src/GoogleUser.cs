@@ -57,11 +57,11 @@ namespace RecordImporter
                 gs.UserKey = userGoogleID;
                 // Executes one page of results only; further pages are not requested.
                 Groups gGroups = gs.Execute();
-                IList<Google.Apis.Admin.Directory.directory_v1.Data.Group> retVal = gGroups.GroupsValue;
-                if (retVal != null)
+                IList<Google.Apis.Admin.Directory.directory_v1.Data.Group> groupList = gGroups.GroupsValue;
+                if (groupList != null)
                 {
                     googleGroups = new List<string>();
-                    foreach (Google.Apis.Admin.Directory.directory_v1.Data.Group gGroup in retVal)
+                    foreach (Google.Apis.Admin.Directory.directory_v1.Data.Group gGroup in groupList)
                     {
                         googleGroups.Add(gGroup.Name);
                         strLog += "\n" + gGroup.Name;

@@ -106,7 +106,7 @@ namespace RecordImporter
             {
                 return 0;
             }
-            LocationBase location = GoogleLocation.ComvertTo(userLocation, _importRule.Organization);
+            LocationBase location = GoogleLocation.ConvertTo(userLocation, _importRule.Organization);
             List<string> parts = new List<string>();
             foreach (string part in new string[] { location.Country, location.City, location.Building_School, location.Floor, location.Room })
             {

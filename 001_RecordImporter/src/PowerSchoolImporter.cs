@@ -24,7 +24,7 @@ namespace RecordImporter
         int _totalStaff;
         private const string EXTENSION_PREFIX = "EXT.";
         private string _extensions = "";
-        private bool _extensionsRetreived = false;
+        private bool _extensionsRetrieved = false;
         private HttpClient _client;
 
 
@@ -457,12 +457,12 @@ namespace RecordImporter
                     var country = DefaultCountry();
 
                     //add country location if it does not exist
-                    VNLocation d = new VNLocation(_session) { ShortName = country, Level = VNLocation.LevelEnum.Country };
+                    VNLocation countryLoc = new VNLocation(_session) { ShortName = country, Level = VNLocation.LevelEnum.Country };
                     // The country is created at the root (parent 0). Its returned ID becomes the
                     // city's parent, and the city ID becomes the school's parent, so the order of
                     // these three Adds matters.
-                    d.SetParentID(0);
-                    int parentID = d.Add();
+                    countryLoc.SetParentID(0);
+                    int parentID = countryLoc.Add();
 
                     //add city location if it does not exist
                     VNLocation city = new VNLocation(_session) { ShortName = school.addresses.physical.city, Level = VNLocation.LevelEnum.City, Country = country };
@@ -470,7 +470,7 @@ namespace RecordImporter
                     int cityID = city.Add();
 
                     //add school location if it does not exist
-                    VNLocation b = new VNLocation(_session)
+                    VNLocation schoolLoc = new VNLocation(_session)
                     {
                         ShortName = school.name,
                         Level = VNLocation.LevelEnum.Building_School,
@@ -478,8 +478,8 @@ namespace RecordImporter
                         City = school.addresses.physical.city
                     };
 
-                    b.SetParentID(cityID);
-                    b.Add();
+                    schoolLoc.SetParentID(cityID);
+                    schoolLoc.Add();
 
                     retVal = true;
                 }
@@ -505,7 +505,7 @@ namespace RecordImporter
                     var country = DefaultCountry();
 
                     //add floor location if it does not exist
-                    VNLocation b = new VNLocation(_session)
+                    VNLocation loc = new VNLocation(_session)
                     {
                         ShortName = floor,
                         Level = VNLocation.LevelEnum.Floor_Department,
@@ -514,12 +514,12 @@ namespace RecordImporter
                         Building_School = school.name,
                     };
 
-                    b.Add();
+                    loc.Add();
 
                     if (!string.IsNullOrEmpty(room))
                     {
                         //add room location if it does not exist
-                        b = new VNLocation(_session)
+                        loc = new VNLocation(_session)
                         {
                             ShortName = room,
                             Level = VNLocation.LevelEnum.Room,
@@ -529,7 +529,7 @@ namespace RecordImporter
                             Floor = floor
                         };
 
-                        b.Add();
+                        loc.Add();
 
                         // True is returned only when a room was added as well. A floor added on
                         // its own still returns false.
@@ -775,11 +775,11 @@ namespace RecordImporter
                         {
                             foreach (DataRow row in dataTable.Rows)
                             {
-                                string dt = MqCenUtils.IfNull(row[mappedExtIDField.ExternalFieldName]);
+                                string studentID = MqCenUtils.IfNull(row[mappedExtIDField.ExternalFieldName]);
                                 // Empty or non-numeric IDs are skipped, because the ID is placed
                                 // in a URL path and read as an integer.
-                                if (dt != "" && MqCenUtils.IsNumeric(dt))
-                                    await FillStudentExtensions(MqCenUtils.IfNullL(dt), row, extensions);
+                                if (studentID != "" && MqCenUtils.IsNumeric(studentID))
+                                    await FillStudentExtensions(MqCenUtils.IfNullL(studentID), row, extensions);
                             }
                         }
                     }
@@ -799,7 +799,7 @@ namespace RecordImporter
                 // The mapping scan runs only once per importer instance, and the result is cached
                 // in _extensions. Later schools and pages reuse it, so mappings changed after the
                 // first call are not seen.
-                if (!_extensionsRetreived)
+                if (!_extensionsRetrieved)
                 {
                     List<string> extensionNames = new List<string>();
 
@@ -836,7 +836,7 @@ namespace RecordImporter
                         extensions = String.Join(",", extensionNames);
                     }
                     _extensions = extensions;
-                    _extensionsRetreived = true;
+                    _extensionsRetrieved = true;
                 }
                 MqEventLog.LogInformation($"GetExtensionsFromMappings returning {_extensions}", MqEventLog.EventLogLevel.Warning, nameof(GetExtensionsFromMappings));
             }
@@ -907,11 +907,11 @@ namespace RecordImporter
                                     // column, but it stays empty.
                                     if (externalnames.Length >= 3)
                                     {
-                                        string esternsionName = externalnames[1];
+                                        string extensionName = externalnames[1];
                                         // Only the one table extension on the response is
                                         // compared. Mapped fields from any other table are left
                                         // unset for this student.
-                                        if (esternsionName.CompareTo(student.student._extension_data._table_extension.name) == 0)
+                                        if (extensionName.CompareTo(student.student._extension_data._table_extension.name) == 0)
                                         {
                                             foreach (PowerSchoolExtensionField extensionField in student.student._extension_data._table_extension._field)
                                             {
@@ -1003,7 +1003,7 @@ namespace RecordImporter
 
             if (school != null && school.addresses != null && school.addresses.physical != null)
             {
-                VNLocation i = new VNLocation(session)
+                VNLocation schoolLoc = new VNLocation(session)
                 {
                     ShortName = school.name,
                     Level = VNLocation.LevelEnum.Building_School,
@@ -1013,7 +1013,7 @@ namespace RecordImporter
 
                 // The full name is resolved at the school level, so it includes the country and
                 // city parents.
-                retVal = i.ResolveFullName((int)VNLocation.LevelEnum.Building_School);
+                retVal = schoolLoc.ResolveFullName((int)VNLocation.LevelEnum.Building_School);
             }
 
             return retVal;

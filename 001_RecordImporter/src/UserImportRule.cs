@@ -209,12 +209,12 @@ namespace RecordImporter
                 StringBuilder squery = new StringBuilder();
                 squery.Append("SELECT nID FROM tblUser WHERE ");
                 StringBuilder sWh = new StringBuilder();
-                foreach (var feldsCompareGroup in _fieldIDsTocompare)
+                foreach (var fieldsCompareGroup in _fieldIDsTocompare)
                 {
                     // Reset for each set. After the loop, this holds the last set that was tried,
                     // and the log line uses it.
                     sWh.Clear();
-                    foreach (var fld in feldsCompareGroup)
+                    foreach (var fld in fieldsCompareGroup)
                     {
                         string strVal = mappedRow.Get(fld);
                         if (!string.IsNullOrEmpty(strVal))

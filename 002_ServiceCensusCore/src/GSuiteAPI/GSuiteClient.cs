@@ -580,9 +580,9 @@ device6.WillAutoRenew = true;
             MqEventLog.LogInformation("Directory Service opened, setting devices:" + devices[0] + " to OU:" + newOU + "\nCount:" + devices.Count);
             try
             {
-                ChromeOsMoveDevicesToOu _ChromeOsMoveDevicesToOu = new ChromeOsMoveDevicesToOu();
-                _ChromeOsMoveDevicesToOu.DeviceIds = devices;
-                ChromeosdevicesResource.MoveDevicesToOuRequest request = DirectoryService.Chromeosdevices.MoveDevicesToOu(_ChromeOsMoveDevicesToOu, TenantID, newOU);
+                ChromeOsMoveDevicesToOu content = new ChromeOsMoveDevicesToOu();
+                content.DeviceIds = devices;
+                ChromeosdevicesResource.MoveDevicesToOuRequest request = DirectoryService.Chromeosdevices.MoveDevicesToOu(content, TenantID, newOU);
                 string itemList = request.Execute();
 
                 if (string.IsNullOrEmpty(itemList))
@@ -609,9 +609,9 @@ device6.WillAutoRenew = true;
             MqEventLog.LogInformation("Directory Service opened, setting devices:" + deviceID);
             try
             {
-                ChromeOsDeviceAction _ChromeOsDeviceAction = new ChromeOsDeviceAction();
-                _ChromeOsDeviceAction.Action = ACTION_DISABLE;
-                ChromeosdevicesResource.ActionRequest request = DirectoryService.Chromeosdevices.Action(_ChromeOsDeviceAction, TenantID, deviceID);
+                ChromeOsDeviceAction content = new ChromeOsDeviceAction();
+                content.Action = ACTION_DISABLE;
+                ChromeosdevicesResource.ActionRequest request = DirectoryService.Chromeosdevices.Action(content, TenantID, deviceID);
                 string itemList = request.Execute();
 
                 if (string.IsNullOrEmpty(itemList))
@@ -926,11 +926,11 @@ device6.WillAutoRenew = true;
             {
                 if (AuthResources.GoogleAppFlowMetadataList != null)
                 {
-                    AppFlowMetadata lstAppFlowMetadata = AuthResources.GetFlowData(integrationRecID, "", "");
+                    AppFlowMetadata flowMetadata = AuthResources.GetFlowData(integrationRecID, "", "");
 
-                    if (lstAppFlowMetadata != null)
+                    if (flowMetadata != null)
                     {
-                        securingStore = (GSuiteDataStore)lstAppFlowMetadata.Flow.DataStore;
+                        securingStore = (GSuiteDataStore)flowMetadata.Flow.DataStore;
                     }
                 }
                 if (securingStore == null)

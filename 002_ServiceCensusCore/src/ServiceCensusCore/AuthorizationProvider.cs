@@ -30,11 +30,11 @@ namespace ServiceCensusCore
 
                 if (AuthenticateUser(context.UserName, context.Password))
                 {
-                    ClaimsIdentity claim = new ClaimsIdentity(context.Options.AuthenticationType);
-                    claim.AddClaim(new Claim(ClaimTypes.Role, "Admins"));
-                    claim.AddClaim(new Claim(ClaimTypes.Name, context.UserName));
+                    ClaimsIdentity identity = new ClaimsIdentity(context.Options.AuthenticationType);
+                    identity.AddClaim(new Claim(ClaimTypes.Role, "Admins"));
+                    identity.AddClaim(new Claim(ClaimTypes.Name, context.UserName));
 
-                    context.Validated(claim);
+                    context.Validated(identity);
                 }
             }
             catch (Exception ex)

@@ -117,10 +117,10 @@ namespace ServiceCensusCore
         public List<AssetBase> GetDevicesWithPendingAction(string action, VNProject assetsProj, int integrationRecID)
         {
             List<AssetBase> list = null;
-            SQLStatementBuilder sqlBilder = new SQLStatementBuilder();
-            sqlBilder.AddEqualCondition(Asset.DtsFields.ToDoActions, action);
-            sqlBilder.AddEqualCondition(Asset.DtsFields.IntegrationSource, integrationRecID);
-            System.Data.DataTable tab = assetsProj.Records.Get(sqlBilder, Asset.DtsFields.ID.Name, Asset.DtsFields.ExternalID.Name);
+            SQLStatementBuilder sqlBuilder = new SQLStatementBuilder();
+            sqlBuilder.AddEqualCondition(Asset.DtsFields.ToDoActions, action);
+            sqlBuilder.AddEqualCondition(Asset.DtsFields.IntegrationSource, integrationRecID);
+            System.Data.DataTable tab = assetsProj.Records.Get(sqlBuilder, Asset.DtsFields.ID.Name, Asset.DtsFields.ExternalID.Name);
             if (tab != null && tab.Rows.Count > 0)
             {
                 list = new List<AssetBase>();
